@@ -205,11 +205,11 @@ namespace TeleportCreatures
 			EffectiveCreaturePolicy policy = TeleportCreaturesPlugin.Policy;
 			var allyMode = TeleportCreaturesPlugin.AllyTransportMessageMode;
 			var enemyMode = TeleportCreaturesPlugin.EnemyTransportMessageMode;
-			var scanAllies = allyMode != AllyTransportMessageMode.Off &&
+			var scanAllies = allyMode != AllyTransportMessageMode.NoMessages &&
 							 policy.ShouldScanAlliesFor(
 								 TransportTransitionKind.Portal,
 								 TeleportCreaturesPlugin.BasementsInstalled);
-			var scanEnemies = enemyMode != AllyTransportMessageMode.Off &&
+			var scanEnemies = enemyMode != AllyTransportMessageMode.NoMessages &&
 							  policy.ShouldScanEnemiesFor(
 								  TransportTransitionKind.Portal,
 								  TeleportCreaturesPlugin.BasementsInstalled);

@@ -84,6 +84,24 @@ internal static class CreaturePlacementPolicy
         return side * halfAngleDegrees * step / sideSteps;
     }
 
+    public static int FindNearestSurface(
+        float referenceHeight,
+        float[] heights,
+        int count)
+    {
+        // The first of equally near heights wins. A count of zero, or no heights, gives -1.
+        var nearest = -1;
+        var nearestDistance = float.MaxValue;
+        for (var i = 0; i < Math.Min(count, heights?.Length ?? 0); i++)
+        {
+            var distance = Math.Abs(heights[i] - referenceHeight);
+            if (distance >= nearestDistance) continue;
+            nearest = i;
+            nearestDistance = distance;
+        }
+        return nearest;
+    }
+
     public static bool IsClearanceFree(
         int collisionCount,
         int bufferCapacity)
@@ -119,6 +137,7 @@ internal struct CreaturePlacementProbe
     private int _clearance;
     private int _waterPolicy;
     private int _spacing;
+    private int _heightDifference;
     private bool _hasFailure;
     private CreaturePlacementFailure _firstFailure;
     private float _candidateX;
@@ -162,6 +181,9 @@ internal struct CreaturePlacementProbe
             case CreaturePlacementFailure.BlockedClearance: _clearance++; break;
             case CreaturePlacementFailure.WaterPolicy: _waterPolicy++; break;
             case CreaturePlacementFailure.Spacing: _spacing++; break;
+            case CreaturePlacementFailure.HeightDifference:
+                ++_heightDifference;
+                break;
         }
 
         // The counters above always update, but the first failure's candidate is never
@@ -230,6 +252,7 @@ internal struct CreaturePlacementProbe
         AppendCount(summary, "clearance", _clearance);
         AppendCount(summary, "waterPolicy", _waterPolicy);
         AppendCount(summary, "spacing", _spacing);
+        AppendCount(summary, "heightDifference", _heightDifference);
         if (_hasFailure)
         {
             summary.Append("; firstFailure=").Append(FailureName(_firstFailure))
@@ -293,6 +316,8 @@ internal struct CreaturePlacementProbe
             case CreaturePlacementFailure.BlockedClearance: return "clearance";
             case CreaturePlacementFailure.WaterPolicy: return "waterPolicy";
             case CreaturePlacementFailure.Spacing: return "spacing";
+            case CreaturePlacementFailure.HeightDifference:
+                return "heightDifference";
             default: return "unknown";
         }
     }

@@ -56,6 +56,14 @@ namespace TeleportCreatures
                 policyDeniedAllies, policyDeniedEnemies);
         }
 
+        public static string FormatMount(string outcome, TransportTransitionKind transitionKind,
+            string prefabName, string zdoId, string source, string destination, string detail)
+        {
+            return string.Format(
+                "Mount{0}: transition={1} prefab={2} zdo={3} source={4} destination={5} detail={6}",
+                outcome, transitionKind, prefabName, zdoId, source, destination, detail);
+        }
+
         /// <summary>
         /// Invariant culture keeps the decimal point a dot on all locales; e.g. 1.25, 3, -4 prints
         /// "(1.3, 3.0, -4.0)".

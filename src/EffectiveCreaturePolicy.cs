@@ -61,6 +61,23 @@ namespace TeleportCreatures
         }
 
         /// <summary>
+        /// The ridden mount is a tamed ally the player chose by riding it, so the selection mode
+        /// does not apply; the ally switches, the transition and the general Allow/Deny lists of
+        /// server and player do.
+        /// </summary>
+        public bool IsMountTransportAllowed(string prefabName,
+            TransportTransitionKind transitionKind, bool basementsInstalled)
+        {
+            return ServerPolicy.Allies.Enabled && PlayerPreferences.Allies.Enabled &&
+                !string.IsNullOrWhiteSpace(prefabName) &&
+                IsTransitionEnabled(transitionKind, basementsInstalled) &&
+                MatchesAllowedList(ServerPolicy.Allies.Allow, prefabName) &&
+                MatchesAllowedList(PlayerPreferences.Allies.Allow, prefabName) &&
+                !MatchesAny(ServerPolicy.Allies.Deny, prefabName) &&
+                !MatchesAny(PlayerPreferences.Allies.Deny, prefabName);
+        }
+
+        /// <summary>
         /// A transition is on only when both server and player enable it.
         /// </summary>
         public bool IsTransitionEnabled(TransportTransitionKind transitionKind,

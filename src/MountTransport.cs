@@ -334,7 +334,7 @@ internal static class MountTransport
 
         placement = SnapToFloorBelow(player.transform.position);
         var applied = AllyTransport.TryApplyPlacement(player, instance, record, action,
-            placement, persistNetwork: false, out var hookId, out failure);
+            placement, setFollowTarget: false, out var hookId, out failure);
         // The recall distance is restored whether or not placement succeeded.
         RestoreUnsummonDistance(creature);
         return applied;
@@ -379,12 +379,12 @@ internal static class MountTransport
             if (decision.State == MountRemountState.Pending)
             {
                 observation = new MountRemountObservation(
-                    instancePresent: false,
-                    ownedVisible: false,
-                    interactable: false,
+                    instanceFound: false,
+                    viewValid: false,
+                    saddleActive: false,
                     inRange: false,
-                    playerRemounted: false,
-                    otherDoodadActive: false,
+                    playerControllingMount: false,
+                    playerControllingOther: false,
                     playerDead: player.IsDead(),
                     playerTeleporting: false);
             }
@@ -406,12 +406,12 @@ internal static class MountTransport
                     && current.GetControlledComponent() == instance;
                 // Controlling anything other than this mount counts as another active doodad.
                 observation = new MountRemountObservation(
-                    instancePresent: instance != null,
-                    ownedVisible: visible,
-                    interactable: mountable,
+                    instanceFound: instance != null,
+                    viewValid: visible,
+                    saddleActive: mountable,
                     inRange: distance,
-                    playerRemounted: remounted,
-                    otherDoodadActive: current != null && !remounted,
+                    playerControllingMount: remounted,
+                    playerControllingOther: current != null && !remounted,
                     playerDead: player.IsDead(),
                     playerTeleporting: player.IsTeleporting());
             }
@@ -434,7 +434,7 @@ internal static class MountTransport
             {
                 // When the player is busy elsewhere or unavailable, no center message is shown.
                 var playerReleased = decision.FallbackReason is
-                    MountFallbackReason.OtherDoodadActive or MountFallbackReason.PlayerUnavailable;
+                    MountFallbackReason.ControllingOther or MountFallbackReason.PlayerDead;
                 Finish(player, decision.FallbackReason, decision.FallbackReason.ToString(),
                     showMessage: !playerReleased);
             }

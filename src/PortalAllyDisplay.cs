@@ -107,7 +107,7 @@ internal static class PortalAllyDisplay
 
     private static void UpdateForPortalSafely(TeleportWorld portal)
     {
-        if (TeleportCreaturesPlugin.AllyTransportMessageMode == AllyTransportMessageMode.Disabled
+        if (TeleportCreaturesPlugin.AllyTransportMessageMode == AllyTransportMessageMode.NoMessages
             || !TeleportCreaturesPlugin.IsEnabled
             || !TeleportCreaturesPlugin.Policy.ShouldScanAlliesFor(
                 TransportTransitionKind.Portal, TeleportCreaturesPlugin.BasementsInstalled))

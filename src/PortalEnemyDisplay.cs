@@ -160,8 +160,8 @@ namespace TeleportCreatures
             AllyTransportMessageMode displayMode = TeleportCreaturesPlugin.EnemyTransportMessageMode;
             EnemyFilterConfig enemyFilter = policy.ServerPolicy.Enemies;
             // The preview is suppressed while the server enemy filter uses VikingsDontRun.
-            if (displayMode == AllyTransportMessageMode.Off
-                || (enemyFilter.Enabled && enemyFilter.Mode == EnemyFilterMode.VikingsDontRun))
+            if (displayMode == AllyTransportMessageMode.NoMessages
+                || (enemyFilter.Enabled && enemyFilter.Mode == EnemyPortalMode.VikingsDontRun))
             {
                 Hide();
                 return;

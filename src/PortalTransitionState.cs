@@ -187,6 +187,7 @@ namespace TeleportCreatures
                     : 0;
                 if (canBlock && DirectTeleportDecision.ShouldBlockPortal(
                         __instance == Player.m_localPlayer,
+                        __instance.InInterior(),
                         insideBasement,
                         __state.IsValid,
                         TeleportCreaturesPlugin.IsEnabled,
@@ -244,6 +245,7 @@ namespace TeleportCreatures
                 if (DirectTeleportDecision.ShouldCapture(
                         __result,
                         __instance == Player.m_localPlayer,
+                        __instance.InInterior(),
                         insideBasement,
                         false,
                         __state.IsValid,

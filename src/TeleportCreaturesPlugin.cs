@@ -536,11 +536,36 @@ namespace TeleportCreatures
             {
                 PlayerPreferences = candidate;
                 RebuildEffectivePolicy();
+                _playerYamlWarning = null;
                 LogDiagnostic($"Accepted local player YAML: ally allow={candidate.Allies.Allow.Count}, deny={candidate.Allies.Deny.Count}.");
             }
             else
             {
                 Logger.LogError("TeleportCreatures retained the previous valid local player YAML: " + error);
+                _playerYamlWarning = error;
+            }
+        }
+
+        /// <summary>
+        /// The error of the last rejected player YAML reload, until it has been shown once.
+        /// </summary>
+        private static string _playerYamlWarning;
+
+        /// <summary>
+        /// Polled every frame for the living local player. A rejected player YAML is reported once
+        /// on the HUD, because a player editing the file may not be reading the log.
+        /// </summary>
+        internal static void TryShowPlayerYamlWarning()
+        {
+            try
+            {
+                if (_playerYamlWarning == null || MessageHud.instance == null) return;
+                MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, "TeleportCreatures kept your previous settings; " + Path.GetFileName(_playerYamlPath) + " is invalid: " + _playerYamlWarning);
+                _playerYamlWarning = null;
+            }
+            catch (Exception ex)
+            {
+                LogDiagnostic("Could not show the player YAML warning: " + ex.Message);
             }
         }
 
