@@ -130,6 +130,7 @@ namespace TeleportCreatures.Example
                     File.WriteAllText(ConfigFile(a[0]), text.Substring(0, text.IndexOf(a[1])) + a[2] + text.Substring(text.IndexOf(a[1]) + a[1].Length));
                     Thread.Sleep(300);
                     break;
+                case "sh": System.Diagnostics.Process.Start("sh", new[] { "-c", line.Substring(2).Trim() }).WaitForExit(); break;
                 case "cat": _out.Append(File.ReadAllText(ConfigFile(a[0]))); break;
                 case "show": Show(); break;
                 case "quit":

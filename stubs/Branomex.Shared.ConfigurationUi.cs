@@ -332,8 +332,10 @@ namespace Branomex.Shared.ConfigurationUi
 
         private static string ReadOrNull(string path) => File.Exists(path) ? File.ReadAllText(path) : null;
 
+        /// <summary>A file that still holds its old text is left alone.</summary>
         private static void PutBack(string path, string text)
         {
+            if (ReadOrNull(path) == text) return;
             if (text == null) File.Delete(path);
             else File.WriteAllText(path, text);
         }
