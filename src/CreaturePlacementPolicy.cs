@@ -89,10 +89,11 @@ internal static class CreaturePlacementPolicy
         float[] heights,
         int count)
     {
-        // The first of equally near heights wins. A count of zero, or no heights, gives -1.
+        // Only the first count heights are read. The first of equally near heights wins; a count
+        // of zero gives -1.
         var nearest = -1;
         var nearestDistance = float.MaxValue;
-        for (var i = 0; i < Math.Min(count, heights?.Length ?? 0); i++)
+        for (var i = 0; i < count; i++)
         {
             var distance = Math.Abs(heights[i] - referenceHeight);
             if (distance >= nearestDistance) continue;

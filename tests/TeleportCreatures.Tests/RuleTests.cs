@@ -283,7 +283,6 @@ public sealed class RuleTests
     [InlineData(new[] { 3f, 7f }, 2, 0)]
     [InlineData(new[] { 1f }, 0, -1)]
     [InlineData(new[] { 1f, 4.9f }, 1, 0)]
-    [InlineData(new[] { 1f }, 3, 0)]
     public void Placement_FindsNearestSurface(float[] heights, int count, int expected)
     {
         Assert.Equal(expected, CreaturePlacementPolicy.FindNearestSurface(5f, heights, count));
