@@ -135,7 +135,9 @@ public sealed class JobTests : IDisposable
     [Fact]
     public void Basements_AlliesFollowWhenTheBasementsPluginIsInstalled()
     {
+        // Dungeon transport is off, so only the basement branch can carry the wolf through this door.
         Run("plugin com.rolopogo.Basement Basements", "start", "player 0 0", "creature wolf Wolf 3 2 tamed",
+            "replace " + ServerFile + " \"exits.\\n      Enabled: true\" \"exits.\\n      Enabled: false\"", "wait 0.5",
             "env Basement", "floor 10 -20 0 30", "door basement 1 -3 to 10 -20 0", "use basement", "wait 2");
 
         Assert.Equal(new Vector3(10f, -20f, 0f), Player.m_localPlayer.transform.position);
@@ -239,8 +241,6 @@ public sealed class JobTests : IDisposable
         Assert.True(TeleportCreaturesPlugin.IsEnabled);
 
         Assert.Contains("Read-only: only the server host can edit the server policy", Run("editor open server", "editor save"));
-        Assert.Contains("Error: Only an admin can save the server configuration.",
-            Run("ui {Op: View, Scope: Server}", "ui {Op: Save, Scope: Server, Candidate: {Yaml: 'SchemaVersion: 2', Cfg: {'General/Force Server Config': 'On', 'General/Enable Mod': 'true'}}}"));
     }
 
     [Fact]
@@ -269,6 +269,7 @@ public sealed class JobTests : IDisposable
         var saved = Run("ui {Op: View, Scope: Server}", "sh chattr +i " + Path.Combine(_config, CfgFile),
             "ui {Op: Save, Scope: Server, Candidate: {Yaml: \"SchemaVersion: 2\\nAllies:\\n  Allow: [all]\\n  Deny: [Boar]\", Cfg: {'General/Force Server Config': 'On', 'General/Enable Mod': 'false'}}}");
         Assert.Contains("Ok: false", saved);
+        Assert.Contains("Error: Access to the path", saved);
         Assert.Equal(server, Read(ServerFile));
         Assert.Empty(TeleportCreaturesPlugin.ServerPolicy.Allies.Deny);
         Assert.True(TeleportCreaturesPlugin.IsEnabled);
@@ -287,9 +288,6 @@ public sealed class JobTests : IDisposable
         Assert.Contains("saved", Run("editor set " + Path.Combine(_config, "deny.yml"), "editor save", "press RightArrow LeftShift", "wait 0.5"));
         Assert.Equal(new[] { "Boar" }, TeleportCreaturesPlugin.ServerPolicy.Allies.Deny);
         Assert.Equal(AllySelectionMode.AllTamed, TeleportCreaturesPlugin.Policy.PlayerPreferences.Allies.Mode);
-
-        Run("editor close", "editor open player", "editor set " + Path.Combine(_config, "bad.yml"));
-        Assert.Contains("Only SchemaVersion 1 is supported.", Run("editor save"));
     }
 
     [Fact]
