@@ -182,9 +182,7 @@ internal struct CreaturePlacementProbe
             case CreaturePlacementFailure.BlockedClearance: _clearance++; break;
             case CreaturePlacementFailure.WaterPolicy: _waterPolicy++; break;
             case CreaturePlacementFailure.Spacing: _spacing++; break;
-            case CreaturePlacementFailure.HeightDifference:
-                ++_heightDifference;
-                break;
+            case CreaturePlacementFailure.HeightDifference: _heightDifference++; break;
         }
 
         // The counters above always update, but the first failure's candidate is never

@@ -263,6 +263,10 @@ namespace TeleportCreatures
         private static float _allyModePersistAt;
         private static ConfigEntry<string> _enemyTransportMessageMode;
         private static string _playerYamlPath;
+        /// <summary>
+        /// The error of the last rejected player YAML reload, until it has been shown once.
+        /// </summary>
+        private static string _playerYamlWarning;
         private FileSystemWatcher _serverYamlWatcher;
         private FileSystemWatcher _playerYamlWatcher;
         private FileSystemWatcher _configWatcher;
@@ -530,8 +534,8 @@ namespace TeleportCreatures
         {
             if (!File.Exists(_playerYamlPath)) File.WriteAllText(_playerYamlPath, DefaultPlayerYamlTemplate());
             var yaml = File.ReadAllText(_playerYamlPath);
-            // TryReplace starts from the current preferences. A failure keeps those preferences
-            // and only logs the error.
+            // TryReplace starts from the current preferences. A failure keeps those preferences,
+            // logs the error and leaves it to be shown once on the HUD.
             if (PlayerPreferenceSnapshot.TryReplace(PlayerPreferences, yaml, out var candidate, out var error))
             {
                 PlayerPreferences = candidate;
@@ -547,11 +551,6 @@ namespace TeleportCreatures
         }
 
         /// <summary>
-        /// The error of the last rejected player YAML reload, until it has been shown once.
-        /// </summary>
-        private static string _playerYamlWarning;
-
-        /// <summary>
         /// Polled every frame for the living local player. A rejected player YAML is reported once
         /// on the HUD, because a player editing the file may not be reading the log.
         /// </summary>
@@ -560,7 +559,7 @@ namespace TeleportCreatures
             try
             {
                 if (_playerYamlWarning == null || MessageHud.instance == null) return;
-                MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, "TeleportCreatures kept your previous settings; " + Path.GetFileName(_playerYamlPath) + " is invalid: " + _playerYamlWarning);
+                MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, Localization.instance.Localize("$tc_player_yaml_invalid_message", Path.GetFileName(_playerYamlPath), _playerYamlWarning));
                 _playerYamlWarning = null;
             }
             catch (Exception ex)
