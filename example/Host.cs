@@ -150,6 +150,7 @@ namespace TeleportCreatures.Example
             ai.m_alerted = a.Contains("alerted");
             if (a.Contains("follow")) ai.SetFollowTarget(Player.m_localPlayer.gameObject);
             if (creature.m_tamed) creature.gameObject.AddComponent<Tameable>().m_tamedName = Option(a, "name");
+            ZNetScene.instance.m_prefabs.Add(creature.gameObject);
         }
 
         private GameObject Place(string id, string name, string[] a, int at)
