@@ -51,9 +51,9 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        public enum DependencyFlags { SoftDependency = 2 }
 
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags) { }
     }
 
     /// <summary>Host API: new PluginInfo(new BepInPlugin(guid, name, version)) for Chainloader.PluginInfos.</summary>
@@ -374,6 +374,5 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Logger.Write("Info", SourceName, data);
         public void LogWarning(object data) => Logger.Write("Warning", SourceName, data);
         public void LogError(object data) => Logger.Write("Error", SourceName, data);
-        public void LogDebug(object data) => Logger.Write("Debug", SourceName, data);
     }
 }

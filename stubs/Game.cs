@@ -296,20 +296,16 @@ public class ZDO
     private readonly Dictionary<int, object> m_values = new();
 
     public readonly ZDOID m_uid;
-    public Vector3 m_position;
-    public Quaternion m_rotation;
     public bool m_owned = true;
 
-    internal ZDO(Vector3 position, Quaternion rotation)
+    internal ZDO()
     {
         m_uid = new ZDOID(ZDOMan.SessionID, ++s_nextID);
-        m_position = position;
-        m_rotation = rotation;
         ZDOMan.instance?.Add(this);
     }
 
-    public void SetPosition(Vector3 position) => m_position = position;
-    public void SetRotation(Quaternion rotation) => m_rotation = rotation;
+    public void SetPosition(Vector3 position) { }
+    public void SetRotation(Quaternion rotation) { }
     public bool IsOwner() => m_owned;
     /// <summary>Host API: stores a value read by GetBool/GetLong (e.g. "CreatureCarry_Carried".GetStableHashCode()).</summary>
     public void Set(int hash, object value) => m_values[hash] = value;
@@ -339,7 +335,7 @@ public class ZNetView : MonoBehaviour
     private void Awake()
     {
         if (string.IsNullOrEmpty(m_prefabName)) m_prefabName = gameObject.name;
-        m_zdo = new ZDO(transform.position, transform.rotation);
+        m_zdo = new ZDO();
     }
 
     public bool IsValid() => m_zdo != null;

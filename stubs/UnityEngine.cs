@@ -5,7 +5,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Reflection;
 
 namespace UnityEngine
@@ -80,7 +79,7 @@ namespace UnityEngine
         }
     }
 
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public sealed class GameObject : Object
     {
@@ -293,7 +292,7 @@ namespace UnityEngine
         public Camera worldCamera { get; set; }
     }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     public class CanvasGroup : Behaviour
     {
@@ -331,7 +330,6 @@ namespace UnityEngine
 
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:0.##}, {1:0.##})", x, y);
     }
 
     public struct Vector3
@@ -386,7 +384,6 @@ namespace UnityEngine
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
         public override bool Equals(object other) => other is Vector3 v && x == v.x && y == v.y && z == v.z;
         public override int GetHashCode() => HashCode.Combine(x, y, z);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:0.##}, {1:0.##}, {2:0.##})", x, y, z);
     }
 
     public struct Quaternion
@@ -541,25 +538,6 @@ namespace UnityEngine
             a = worldCenter - worldAxis * half;
             b = worldCenter + worldAxis * half;
         }
-
-        internal override bool Raycast(Vector3 origin, Vector3 ray, float maxDistance, out RaycastHit hit)
-        {
-            hit = default;
-            GetSegment(out var a, out var b, out var r);
-            // As in Unity, a ray starting inside the collider does not hit it.
-            if (Physics.SegmentDistance(origin, origin, a, b) <= r
-                || Physics.SegmentDistance(origin, origin + ray * maxDistance, a, b) > r) return false;
-            float near = 0f, far = maxDistance;
-            for (var i = 0; i < 40; i++)
-            {
-                var middle = (near + far) / 2f;
-                if (Physics.SegmentDistance(origin, origin + ray * middle, a, b) <= r) far = middle;
-                else near = middle;
-            }
-            var point = origin + ray * far;
-            hit = new RaycastHit(point, (point - Physics.ClosestOnSegment(point, a, b)).normalized, far);
-            return true;
-        }
     }
 
     /// <summary>An axis-aligned box (rotation ignored) for floors the host places, e.g. dungeon interiors.</summary>
@@ -665,13 +643,6 @@ namespace UnityEngine
                     && collider.Raycast(origin, direction, maxDistance, out var hit)) hits.Add(hit);
             }
             return hits;
-        }
-
-        internal static Vector3 ClosestOnSegment(Vector3 point, Vector3 a, Vector3 b)
-        {
-            var ab = b - a;
-            var lengthSquared = Vector3.Dot(ab, ab);
-            return lengthSquared > 0f ? a + ab * Math.Clamp(Vector3.Dot(point - a, ab) / lengthSquared, 0f, 1f) : a;
         }
 
         /// <summary>The shortest distance between the segments p1-q1 and p2-q2.</summary>
