@@ -126,8 +126,9 @@ namespace TeleportCreatures.Example
                 case "replace":
                     var text = File.ReadAllText(ConfigFile(a[0]));
                     (a[1], a[2]) = (a[1].Replace("\\n", "\n"), a[2].Replace("\\n", "\n"));
-                    if (!text.Contains(a[1])) throw new ArgumentException("'" + a[1] + "' is not in " + a[0]);
-                    File.WriteAllText(ConfigFile(a[0]), text.Substring(0, text.IndexOf(a[1])) + a[2] + text.Substring(text.IndexOf(a[1]) + a[1].Length));
+                    var at = text.IndexOf(a[1], StringComparison.Ordinal);
+                    if (at < 0) throw new ArgumentException("'" + a[1] + "' is not in " + a[0]);
+                    File.WriteAllText(ConfigFile(a[0]), text.Substring(0, at) + a[2] + text.Substring(at + a[1].Length));
                     Thread.Sleep(300);
                     break;
                 case "sh": System.Diagnostics.Process.Start("sh", new[] { "-c", line.Substring(2).Trim() }).WaitForExit(); break;

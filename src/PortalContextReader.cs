@@ -28,7 +28,6 @@ namespace TeleportCreatures
             }
             catch (System.Exception)
             {
-                context = null;
                 return false;
             }
         }
