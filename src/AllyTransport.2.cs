@@ -511,6 +511,13 @@ namespace TeleportCreatures
                 return;
             }
 
+            // Reconnect or repeated native completion may replace an older
+            // transaction. Restore its unsummon distances before the scan reads them.
+            if (PendingByPlayer.TryGetValue(playerId, out PendingTransport oldPending))
+            {
+                RestoreUnsummonDistances(oldPending);
+            }
+
             long captureStartedAt = Stopwatch.GetTimestamp();
             CreatureTransportMetrics metrics = TeleportCreaturesPlugin.TransportProfilingEnabled
                 ? new CreatureTransportMetrics()
@@ -676,13 +683,6 @@ namespace TeleportCreatures
             {
                 ClearPendingTransport(playerId);
                 return;
-            }
-
-            // Reconnect or repeated native completion may replace an older
-            // transaction. Restore its unsummon distances before storing the new one.
-            if (PendingByPlayer.TryGetValue(playerId, out PendingTransport oldPending))
-            {
-                RestoreUnsummonDistances(oldPending);
             }
 
             PendingByPlayer[playerId] = new PendingTransport(

@@ -399,6 +399,11 @@ namespace TeleportCreatures
                 return;
             }
 
+            // The entry being overwritten has zeroed unsummon distances. They are restored before
+            // the scan reads them.
+            if (PendingByPlayer.TryGetValue(playerId, out PendingTransport replaced))
+                RestoreUnsummonDistances(replaced);
+
             // The timestamp is taken even without profiling, because the capture time is stored on
             // the pending entry either way.
             long captureStarted = Stopwatch.GetTimestamp();
@@ -541,11 +546,6 @@ namespace TeleportCreatures
                 ClearPendingTransport(playerId);
                 return;
             }
-
-            // The entry being overwritten has zeroed unsummon distances. They are restored before
-            // its creatures are forgotten.
-            if (PendingByPlayer.TryGetValue(playerId, out PendingTransport replaced))
-                RestoreUnsummonDistances(replaced);
 
             PendingByPlayer[playerId] = new PendingTransport(
                 captured,

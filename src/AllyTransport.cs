@@ -428,6 +428,10 @@ namespace TeleportCreatures
 				return;
 			}
 
+			// A capture that replaces an existing one for the same player restores the earlier
+			// batch before the scan, so the scan records real unsummon distances, not zeroed ones.
+			if (PendingByPlayer.TryGetValue(playerId, out var previousPending))
+				RestoreUnsummonDistances(previousPending);
 			var captureStarted = Stopwatch.GetTimestamp();
 			var metrics = TeleportCreaturesPlugin.TransportProfilingEnabled
 				? new CreatureTransportMetrics()
@@ -557,10 +561,6 @@ namespace TeleportCreatures
 				return;
 			}
 
-			// A capture that replaces an existing one for the same player restores the earlier
-			// batch first, so those creatures are not left with a zeroed unsummon distance.
-			if (PendingByPlayer.TryGetValue(playerId, out var previousPending))
-				RestoreUnsummonDistances(previousPending);
 			PendingByPlayer[playerId] = new PendingTransport(
 				creatures,
 				transitionKind,

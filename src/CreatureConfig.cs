@@ -30,7 +30,7 @@ public sealed class CreatureFilterConfig
     public AllyTeleportConfig Teleport { get; set; } = new AllyTeleportConfig();
     public float MaximumSearchRadius { get; set; } = 20f;
     public float MaximumSearchHeightRadius { get; set; } = 8f;
-    public List<string> Allow { get; set; } = new List<string>();
+    public List<string> Allow { get; set; } = new List<string> { "all" };
     public List<string> Deny { get; set; } = new List<string>();
     public CreaturePlacementConfig Placement { get; set; } =
         new CreaturePlacementConfig();

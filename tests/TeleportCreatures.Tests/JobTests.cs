@@ -80,7 +80,10 @@ public sealed class JobTests : IDisposable
         Run(World);
         Run("creature wolf Wolf 3 2 tamed follow name=Rex", "creature boar Boar -2 3 tamed", "creature lox Lox 2 -3 tamed",
             "creature deer Deer 4 4", "creature far Wolf 40 0 tamed",
-            "replace " + ServerFile + " \"Deny: []\" \"Deny: [Lox]\"", "wait 0.5", "enter a", "wait 2");
+            "replace " + ServerFile + " \"Deny: []\" \"Deny: [Lox]\"", "replace " + ServerFile + " \"  Allow: [\" \"  # Allow: [\"", "wait 0.5");
+        // An Allies section without Allow admits every ally; a second portal touch before arrival captures again.
+        _host["wolf"].GetComponent<Tameable>().m_unsummonDistance = 64f;
+        Run("enter a", "enter a", "wait 2");
 
         Assert.Equal(new Vector3(100f, 0f, 102f), Player.m_localPlayer.transform.position);
         AssertNearPlayer("wolf");
@@ -89,6 +92,7 @@ public sealed class JobTests : IDisposable
         Assert.Equal(new Vector3(2f, 0f, -3f), At("lox"));
         Assert.Equal(new Vector3(4f, 0f, 4f), At("deer"));
         Assert.Equal(new Vector3(40f, 0f, 0f), At("far"));
+        Assert.Equal(64f, _host["wolf"].GetComponent<Tameable>().m_unsummonDistance);
         Assert.Contains("message TopLeft: 2 allies came through with you", Run("show"));
     }
 
