@@ -111,8 +111,8 @@ namespace TeleportCreatures
 		}
 
 		// ---- hotpath scratch (avoid per-call allocations in the per-animal candidate loop)
-		private static readonly RaycastHit[] SurfaceHitBuffer = new RaycastHit[32];
-		private static readonly float[] SurfaceHeightBuffer = new float[32];
+		private static readonly RaycastHit[] SurfaceHitBuffer = new RaycastHit[SurfaceHitBufferSize];
+		private static readonly float[] SurfaceHeightBuffer = new float[SurfaceHitBufferSize];
 		private static readonly int CreatureClearanceLayerMask = CreaturePlacementPolicy.FilterClearanceLayerMask(
 			Physics.DefaultRaycastLayers,
 			LayerMask.GetMask("Water", "viewblock"));
@@ -122,7 +122,7 @@ namespace TeleportCreatures
 		/// distance until it is restored.
 		/// </summary>
 		private static readonly Dictionary<ZDOID, PendingTransport> PendingByPlayer = new();
-		private static readonly Collider[] ClearanceBuffer = new Collider[32];
+		private static readonly Collider[] ClearanceBuffer = new Collider[ClearanceBufferSize];
 		private const int PlacementAttemptsPerAnimal = 12;
 		private const int PositionsPerRing = 7;
 		private const float ForwardHalfAngleDegrees = 75f;
@@ -436,7 +436,6 @@ namespace TeleportCreatures
 			var metrics = TeleportCreaturesPlugin.TransportProfilingEnabled
 				? new CreatureTransportMetrics()
 				: null;
-			var config = policy.ServerPolicy;
 			var creatures = new List<PendingCreature>();
 			var allCharacters = Character.GetAllCharacters();
 			var eligibleAllies = 0;

@@ -334,7 +334,7 @@ internal static class MountTransport
 
         placement = SnapToFloorBelow(player.transform.position);
         var applied = AllyTransport.TryApplyPlacement(player, instance, record, action,
-            placement, setFollowTarget: false, out var hookId, out failure);
+            placement, setFollowTarget: false, out _, out failure);
         // The recall distance is restored whether or not placement succeeded.
         RestoreUnsummonDistance(creature);
         return applied;
@@ -526,7 +526,7 @@ internal static class MountTransport
             Source = source;
             Creature = creature;
             StartedAt = startedAt;
-            Decision = new MountRemountDecision(startedAt, 6f, 60f, 1f, 3);
+            Decision = new MountRemountDecision(startedAt);
         }
 
         public float StartedAt { get; }

@@ -63,8 +63,8 @@ namespace TeleportCreatures
             }
             return entries;
         }
-        private object UiPolicy(string scope) { return scope == "Server" ? (object)ServerPolicy : PlayerPreferences; }
-        private object UiDefaultPolicy(string scope) { return scope == "Server" ? (object)new CreatureConfig() : PlayerCreaturePreferences.CreateDefault(); }
+        private object UiPolicy(string scope) { return scope == "Server" ? ServerPolicy : PlayerPreferences; }
+        private object UiDefaultPolicy(string scope) { return scope == "Server" ? new CreatureConfig() : PlayerCreaturePreferences.CreateDefault(); }
         /// <summary>
         /// Defaults are serialized from fresh policy objects and from each entry's DefaultValue,
         /// never from the live values.
