@@ -469,7 +469,7 @@ namespace TeleportCreatures
 				var isEligibleEnemy = shouldScanEnemies &&
 									  IsEligibleEnemy(character, player) &&
 									  policy.IsEnemyAllowed(prefabName, portalContext);
-				var allAlliesPermitted = isAllyCandidate && policy.IsAllowed(
+				var isAllowedAlly = isAllyCandidate && policy.IsAllowed(
 					prefabName,
 					true,
 					isFollowing,
@@ -477,7 +477,7 @@ namespace TeleportCreatures
 					portalContext);
 				// Tamed creatures that are not allowed, and untamed creatures that are not
 				// eligible enemies, are only counted for notices and never moved.
-				if (!allAlliesPermitted && !isEligibleEnemy)
+				if (!isAllowedAlly && !isEligibleEnemy)
 				{
 					if (shouldScanAllies && isAllyCandidate)
 						announcementOnlyAllies++;
@@ -527,7 +527,7 @@ namespace TeleportCreatures
 				// unsummon distance of 0. Enemies never reach the zeroing, because an enemy must
 				// be untamed and an ally candidate must be tamed.
 				float originalUnsummonDistance = tameable != null ? tameable.m_unsummonDistance : 0f;
-				if (tameable != null && allAlliesPermitted)
+				if (tameable != null && isAllowedAlly)
 					tameable.m_unsummonDistance = 0f;
 				creatures.Add(new PendingCreature(
 					character.GetZDOID(),
@@ -597,7 +597,7 @@ namespace TeleportCreatures
 				return;
 			}
 
-			var verificationStarted = Stopwatch.GetTimestamp();
+			var arrivalStarted = Stopwatch.GetTimestamp();
 			EffectiveCreaturePolicy policy = TeleportCreaturesPlugin.Policy;
 			var config = policy.ServerPolicy;
 			// Starts from the spots already taken by mounts, so creatures keep their spacing from
@@ -752,7 +752,7 @@ namespace TeleportCreatures
 					$"candidates={pending.Metrics.CandidatesEvaluated} " +
 					$"clearanceChecks={pending.Metrics.ClearanceChecks} " +
 					$"captureMs={pending.CaptureElapsedMilliseconds:0.00} " +
-					$"arrivalMs={GetElapsedMilliseconds(verificationStarted):0.00}");
+					$"arrivalMs={GetElapsedMilliseconds(arrivalStarted):0.00}");
 		}
 
 		internal static bool TryApplyPlacement(
@@ -1008,12 +1008,12 @@ namespace TeleportCreatures
 			// radius 10, DistanceFromPlayer 2, effective radius 0.8 gives spacing 2.0 and
 			// floor(8.001 / 2) + 1 = 5 rings, so 35 attempts. The 0.001 keeps an exact fit from
 			// being lost to float rounding.
-			int possibleRows = Mathf.Max(1,
+			int ringCount = Mathf.Max(1,
 				Mathf.FloorToInt((maximumSearchRadius - placementConfig.DistanceFromPlayer + 0.001f) /
 								 creatureSpacing) + 1);
 			// At least PlacementAttemptsPerAnimal tries are made even when only one ring fits.
 			// Candidates past the radius are rejected one by one below.
-			int maximumAttempts = Mathf.Max(PlacementAttemptsPerAnimal, possibleRows * PositionsPerRing);
+			int maximumAttempts = Mathf.Max(PlacementAttemptsPerAnimal, ringCount * PositionsPerRing);
 			var probe = new CreaturePlacementProbe();
 			var captureDiagnostics = TeleportCreaturesPlugin.DiagnosticsEnabled &&
 				TeleportCreaturesPlugin.LogSkippedAnimals;

@@ -392,14 +392,14 @@ internal static class MountTransport
             {
                 var mountObject = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(active.Id) : null;
                 var instance = mountObject != null ? mountObject.GetComponent<Character>() : null;
-                var visible = instance != null && instance.m_nview != null && instance.m_nview.IsValid();
+                var viewValid = instance != null && instance.m_nview != null && instance.m_nview.IsValid();
                 // The controller is searched for only on a visible instance with a valid view.
                 // Otherwise it stays null and no remount request can be sent.
-                if (visible) controller = mountObject.GetComponentInChildren<IDoodadController>();
+                if (viewValid) controller = mountObject.GetComponentInChildren<IDoodadController>();
                 var mountable = controller is Interactable && controller.IsValid()
                     && controller.GetControlledComponent() == instance;
                 // Range is measured to the controller's position and must be under 9 units.
-                var distance = mountable
+                var inRange = mountable
                     && Vector3.Distance(player.transform.position, controller.GetPosition()) < RemountRange;
                 var current = player.GetDoodadController();
                 var remounted = current != null && current.IsValid() && instance != null
@@ -407,9 +407,9 @@ internal static class MountTransport
                 // Controlling anything other than this mount counts as another active doodad.
                 observation = new MountRemountObservation(
                     instanceFound: instance != null,
-                    viewValid: visible,
+                    viewValid: viewValid,
                     saddleActive: mountable,
-                    inRange: distance,
+                    inRange: inRange,
                     playerControllingMount: remounted,
                     playerControllingOther: current != null && !remounted,
                     playerDead: player.IsDead(),

@@ -37,14 +37,14 @@ namespace TeleportCreatures
         public static void ShowVikingsDontRunAlert(Player player, int enemyCount)
         {
             MessageHud messageHud = MessageHud.instance;
-            Localization language = Localization.instance;
+            Localization localization = Localization.instance;
 
             if (player == null || !DirectTeleportDecision.ShouldShowVikingsDontRunAlert(
                     player == Player.m_localPlayer,
                     TeleportCreaturesPlugin.IsEnabled,
                     !player.IsDead(),
                     messageHud != null,
-                    language != null,
+                    localization != null,
                     enemyCount,
                     Time.frameCount,
                     _lastBlockedAlertFrame))
@@ -55,7 +55,7 @@ namespace TeleportCreatures
             // The frame is recorded before the message is shown, so the next call sees this alert
             // even if ShowMessage throws.
             _lastBlockedAlertFrame = Time.frameCount;
-            string message = language.Localize(BlockedAlertTranslationKey, enemyCount.ToString());
+            string message = localization.Localize(BlockedAlertTranslationKey, enemyCount.ToString());
             messageHud.ShowMessage(MessageHud.MessageType.Center, message);
         }
 
@@ -188,8 +188,8 @@ namespace TeleportCreatures
 
             // Only portals with a connected target, which the player may use with the current
             // inventory, get a preview.
-            bool hasActivationState = portal.HaveTarget() && player.IsTeleportable(portal.m_allowAllItems);
-            if (!hasActivationState)
+            bool portalReady = portal.HaveTarget() && player.IsTeleportable(portal.m_allowAllItems);
+            if (!portalReady)
             {
                 AllyTransport.InvalidatePortalPreviewCounts(portal);
                 EndPreviewIfTracked(portal);
@@ -215,7 +215,7 @@ namespace TeleportCreatures
             }
 
             int enemyCount = AllyTransport.GetPortalPreviewCounts(player, portal, context).EnemyCount;
-            if (!AllyTransportDisplayPolicy.ShouldShowEnemyPreview(hasActivationState, enemyCount)
+            if (!AllyTransportDisplayPolicy.ShouldShowEnemyPreview(portalReady, enemyCount)
                 || Localization.instance == null
                 || !TryGetOrCreateCounter(displayMode))
             {

@@ -183,7 +183,7 @@ namespace TeleportCreatures
             var oldServer = ServerPolicy; var oldPlayer = PlayerPreferences; var oldSnapshot = Snapshot.Value;
             var entries = UiEntries(scope);
             var oldCfg = entries.ToDictionary(x => x.Key, x => x.Value.GetSerializedValue());
-            var oldValuesSaveOnConfigSet = Config.SaveOnConfigSet;
+            var oldSaveOnConfigSet = Config.SaveOnConfigSet;
             // The flag is raised before any write, so the watcher events caused by this commit are
             // ignored rather than re-reading half-written state.
             _uiCommitting = true;
@@ -215,7 +215,7 @@ namespace TeleportCreatures
                 try { ObserveUiFiles(false, scope); } catch { }
                 Log.LogInfo("UI configuration saved: scope=" + scope + ".");
             }
-            finally { Config.SaveOnConfigSet = oldValuesSaveOnConfigSet; _uiCommitting = false; }
+            finally { Config.SaveOnConfigSet = oldSaveOnConfigSet; _uiCommitting = false; }
         }
         private static readonly object UiGate = new object();
         internal static CreatureConfig ServerPolicy { get; private set; } = new CreatureConfig();
@@ -366,7 +366,7 @@ namespace TeleportCreatures
         /// </summary>
         private void BindConfiguration()
         {
-            var oldValuesSaveOnConfigSet = Config.SaveOnConfigSet;
+            var oldSaveOnConfigSet = Config.SaveOnConfigSet;
             Config.SaveOnConfigSet = false;
             try
             {
@@ -400,7 +400,7 @@ namespace TeleportCreatures
             }
             finally
             {
-                Config.SaveOnConfigSet = oldValuesSaveOnConfigSet;
+                Config.SaveOnConfigSet = oldSaveOnConfigSet;
                 Config.Save();
             }
         }
