@@ -47,8 +47,8 @@ namespace TeleportCreatures
             PortalRuleConfig playerPortalRule = portalContext == null ? null :
                 PortalRuleResolver.Select(PlayerPreferences.Allies.Teleport.Portals, portalContext);
 
-            // The server ally scope remains independent from the existing enemy
-            // scope. An unconfigured player scope intentionally defaults to all.
+            // The server ally scope is independent of the enemy scope. An unconfigured
+            // player scope defaults to all.
             var playerAllow = playerPortalRule?.Allow ?? PlayerPreferences.Allies.Allow;
             return MatchesAllowedList(ServerPolicy.Allies.Allow, prefabName) &&
                 (serverPortalRule?.Allow == null ||

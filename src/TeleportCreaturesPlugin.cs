@@ -204,7 +204,7 @@ namespace TeleportCreatures
                 // A failed rollback leaves the files and memory possibly out of step. From then on
                 // the module refuses saves, reloads and mode persistence.
                 Action<Exception> emergency = error => { _uiFaulted = true; Log.LogError("UI configuration rollback failed: " + error.Message); };
-                // The last two arguments are the file texts last observed, presumably used to
+                // The last two arguments are the file texts last observed, used to
                 // detect edits made outside the UI since the last read.
                 AtomicModuleCommit.Execute(yamlPath, yaml, cfgPath, forward, saveCfg, publish, restore, emergency, scope == "Server" ? _uiObservedServer : _uiObservedPlayer, _uiObservedCfg);
                 // A queued hotkey mode change is dropped, because it would overwrite the mode just
