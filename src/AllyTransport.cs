@@ -1148,11 +1148,9 @@ namespace TeleportCreatures
 					continue;
 				}
 
-				{
-					placement = groundPosition;
-					failureReason = string.Empty;
-					return true;
-				}
+				placement = groundPosition;
+				failureReason = string.Empty;
+				return true;
 			}
 
 			// The detailed reason is built only when skipped-animal logging is on. Otherwise a
@@ -1539,7 +1537,7 @@ namespace TeleportCreatures
 					parent != null ? parent.name : "-") +
 				", root=" + BoundDiagnosticName(root.name) +
 				", type=" + blocker.GetType().Name +
-				", " + $"layer={BoundDiagnosticName(LayerMask.LayerToName(layer))}({layer})";
+				$", layer={BoundDiagnosticName(LayerMask.LayerToName(layer))}({layer})";
 		}
 
 		private static string BoundDiagnosticName(string value)
